@@ -1,7 +1,7 @@
 /*
  * Removes a commerce site named on the command line. Main reads the site= argument and builds a
  * Site, whose Delete runs the removal steps in a fixed order. Global configuration entries whose
- * names contain the site name are deleted first, then every component in the site's own
+ * names hold the site name as a whole part are deleted first, then every component in the site's own
  * configuration, then the site entry itself. Last, for each stored connection string, sessions on
  * that database are killed through master and the database is dropped. Each step catches and
  * prints its own errors, so a failure in one step still lets the later steps run.
@@ -12,6 +12,7 @@ namespace VELSAVO.Utilities.CommerceServer.RemoveSite
 	using System.Data;
 	using System.Data.SqlClient;
 	using System.Collections;
+	using System.Text.RegularExpressions;
 
 	internal partial class Site
 	{
@@ -88,6 +89,11 @@ namespace VELSAVO.Utilities.CommerceServer.RemoveSite
 					// A failure is printed and the loop moves on to the next connection string.
 					Console.WriteLine(e.Message);
 				}
+				finally
+				{
+					if (conn != null)
+						conn.Close();
+				}
 			}
 		}
 
@@ -96,13 +102,14 @@ namespace VELSAVO.Utilities.CommerceServer.RemoveSite
 			SqlConnection conn = null;
 			SqlCommand cmd = null;
 			SqlDataReader r = null;
+			SqlConnection conn2 = null;
 
 			try
 			{
 				conn = new SqlConnection("Data Source="+datasource+";Initial Catalog=master;Integrated Security=SSPI");
 				// A second connection issues the kills because the first one is still busy
 				// streaming the sp_who results.
-				SqlConnection conn2 = new SqlConnection("Data Source="+datasource+";Initial Catalog=master;Integrated Security=SSPI");
+				conn2 = new SqlConnection("Data Source="+datasource+";Initial Catalog=master;Integrated Security=SSPI");
 				conn.Open();
 				conn2.Open();
 				cmd = new SqlCommand("sp_who", conn);
@@ -139,6 +146,13 @@ namespace VELSAVO.Utilities.CommerceServer.RemoveSite
 			{
 				Console.WriteLine(e.Message);
 			}
+			finally
+			{
+				if (conn != null)
+					conn.Close();
+				if (conn2 != null)
+					conn2.Close();
+			}
 		}
 
 		private void DeleteGlobalResources()
@@ -157,9 +171,10 @@ namespace VELSAVO.Utilities.CommerceServer.RemoveSite
 				{
 					field = (ADODB.Field) fields[i];
 
-					// Only global fields whose name contains the site name, ignoring case, are
-					// deleted. For site "shop", both "ShopCatalog" and "myshop_x" match.
-					if (field.Name.ToLower().IndexOf(site.ToLower()) >= 0)
+					// Only global fields whose name holds the site name as a whole part, with no
+					// letter or digit beside it and ignoring case, are deleted. For site "shop",
+					// "shop_Catalog" and "Catalog-SHOP" match, but "myshop_x" does not.
+					if (Regex.IsMatch(field.Name, @"(?<![\p{L}\p{N}])" + Regex.Escape(site) + @"(?![\p{L}\p{N}])", RegexOptions.IgnoreCase))
 					{
 						try
 						{
@@ -271,9 +286,9 @@ namespace VELSAVO.Utilities.CommerceServer.RemoveSite
 					}
 				}
 
-				// Without a site name, the message and the usage line are printed and nothing is
-				// deleted.
-				if (site == null)
+				// Without a site name, or with an empty one, the message and the usage line are
+				// printed and nothing is deleted.
+				if (String.IsNullOrEmpty(site))
 					throw new ApplicationException("No site name was provided.");
 
 				Site rem = new Site(site);
