@@ -1,7 +1,7 @@
 /*
  * Removes a commerce site named on the command line. Main reads the site= argument and builds a
  * Site, whose Delete runs the removal steps in a fixed order. Global configuration entries whose
- * names hold the site name as a whole part are deleted first, then every component in the site's own
+ * names hold the site name as a word are deleted first, then every component in the site's own
  * configuration, then the site entry itself. Last, for each stored connection string, sessions on
  * that database are killed through master and the database is dropped. Each step catches and
  * prints its own errors, so a failure in one step still lets the later steps run.
