@@ -25,11 +25,11 @@ namespace VELSAVO.Utilities.CommerceServer.RemoveSite
 				for (i=0; i < fields.Count; i++)
 				{
 					// A resource's value is a recordset whose fields are its properties.
-					props = ((ADODB.Recordset) ((ADODB.Field) fields[i]).Value).Fields;
+					props = ((ADODB.Recordset) fields[i].Value).Fields;
 
 					for (j=0; j < props.Count; j++)
 					{
-						field = (ADODB.Field) props[j];
+						field = props[j];
 
 						if (field.Name.StartsWith("connstr_db") && !connStrings.Contains(field.Value))
 							connStrings.Add(field.Value);

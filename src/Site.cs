@@ -169,7 +169,7 @@ namespace VELSAVO.Utilities.CommerceServer.RemoveSite
 
 				for (i=0; i < fields.Count; i++)
 				{
-					field = (ADODB.Field) fields[i];
+					field = fields[i];
 
 					// Only global fields whose name holds the site name as a whole part, with no
 					// letter or digit beside it and ignoring case, are deleted. For site "shop",
@@ -210,7 +210,7 @@ namespace VELSAVO.Utilities.CommerceServer.RemoveSite
 
 				for (i=0; i < fields.Count; i++)
 				{
-					field = (ADODB.Field) fields[i];
+					field = fields[i];
 
 					try
 					{
