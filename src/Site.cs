@@ -54,7 +54,6 @@ namespace VELSAVO.Utilities.CommerceServer.RemoveSite
 		{	    
 			SqlConnection conn = null;
 			SqlCommand cmd = null;
-			SqlDataReader r = null;
 			int i = 0;
 			string datasource = null;
 			string catalog = null;
@@ -80,7 +79,7 @@ namespace VELSAVO.Utilities.CommerceServer.RemoveSite
 					// Brackets quote the name and any ']' inside it is doubled, so a catalog "a]b"
 					// becomes [a]]b].
 					cmd = new SqlCommand("DROP DATABASE [" + (catalog ?? "").Replace("]", "]]") + "]", conn);
-					r = cmd.ExecuteReader();
+					cmd.ExecuteReader();
 					conn.Close();
 					Console.WriteLine("\nDeleted the database " + catalog + ".");
 				}
